@@ -1,0 +1,1 @@
+namespace Chainwright {public enum BladeState{Rigid,Unlocking,Flexible,Aligning,Locking,Blocked}}
