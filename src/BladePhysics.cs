@@ -621,7 +621,7 @@ public sealed class BladePhysics : IDisposable
     /// Solid box inertia: m/12 times the sum of the other two sides squared. For a link, x gives
     /// 0.11/12 × (0.098² + 0.012²) ≈ 8.9e-5.
     /// </summary>
-    static Vector3 BoxInertia(float mass, Vector3 size) => new(
+    static Vector3 BoxInertia(float mass, Vector3 size) => new Vector3(
         size.y * size.y + size.z * size.z,
         size.x * size.x + size.z * size.z,
         size.x * size.x + size.y * size.y) * (mass / 12f);

@@ -18,6 +18,8 @@ using Il2CppSLZ.Marrow.Warehouse;
 using MelonLoader;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(Chainwright.Mod), "Chainwright", "1.0.0", "Chainwright developers")]
+
 namespace Chainwright;
 
 /// Chainwright spawns natively and attaches from bounded Marrow entity callbacks.
