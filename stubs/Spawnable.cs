@@ -42,7 +42,7 @@ public static class Spawnable
         Child(root, "LockIndicator", new Vector3(0, .16f, -.02f));
         Child(root, "LockingPin_1", new Vector3(.02f, .17f, 0));
         Child(root, "LockingPin_-1", new Vector3(-.02f, .17f, 0));
-        Child(root, "TensionLinks", Vector3.zero).AddComponent<Renderer>();
+        Child(root, "TensionLinks", Vector3.zero).AddComponent<Renderer>().enabled = false;
         for (int i = 0; i < 8; i++) Child(root, "TensionLink_" + i, Vector3.zero);
         Child(root, "HandleCollider", Vector3.zero).AddComponent<BoxCollider>().size = new Vector3(.045f, .25f, .045f);
         foreach (var sound in Sounds) Child(root, sound, Vector3.zero).AddComponent<AudioSource>().clip = new AudioClip { name = sound };
