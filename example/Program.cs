@@ -54,6 +54,7 @@ target.AddComponent<ObjectDestructible>();
 var weapons = (IDictionary)typeof(Mod).GetField("weapons", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
 var bladeField = typeof(Weapon).GetField("blade", BindingFlags.NonPublic | BindingFlags.Instance);
 string state = "none";
+bool safety = true;
 void Frames(float seconds)
 {
     for (float t = 0; t < seconds; t += Time.fixedDeltaTime)
@@ -65,9 +66,11 @@ void Frames(float seconds)
         mod.OnLateUpdate();
         left.IndexButtonDown = false;
         string now = "none";
-        foreach (Weapon weapon in weapons.Values) now = ((BladePhysics)bladeField.GetValue(weapon)).State.ToString();
+        bool safe = safety;
+        foreach (Weapon weapon in weapons.Values) { var blade = (BladePhysics)bladeField.GetValue(weapon); now = blade.State.ToString(); safe = blade.SafetyEngaged; }
         if (now != state) Console.WriteLine($"[blade] {state} -> {now}");
-        state = now;
+        if (safe != safety) Console.WriteLine($"[blade] safety {(safe ? "on" : "off")}");
+        state = now; safety = safe;
     }
 }
 
