@@ -37,7 +37,7 @@ namespace Il2CppInterop.Runtime.Injection
     {
         private static readonly HashSet<Type> registered = new();
         public static void RegisterTypeInIl2Cpp<T>() where T : class => registered.Add(typeof(T));
-        public static bool IsRegistered(Type type) => registered.Contains(type);
+        internal static bool IsRegistered(Type type) => registered.Contains(type);
     }
 }
 

@@ -10,11 +10,10 @@ namespace MelonLoader;
 [AttributeUsage(AttributeTargets.Assembly)]
 public sealed class MelonInfoAttribute : Attribute
 {
-    public MelonInfoAttribute(Type type, string name, string version, string author) { SystemType = type; Name = name; Version = version; Author = author; }
+    public MelonInfoAttribute(Type type, string name, string version, string author) { SystemType = type; Name = name; Version = version; }
     public Type SystemType { get; }
     public string Name { get; }
     public string Version { get; }
-    public string Author { get; }
 }
 
 public abstract class MelonMod

@@ -15,7 +15,7 @@ namespace Pallet;
 public static class Spawnable
 {
     public const string Barcode = "Chainwright.Chainwright.Spawnable.Chainwright";
-    public static readonly string[] Sounds = { "SafetyAudio", "BlockedAudio", "UnlockAudio", "AlignAudio", "LockAudio", "RigidSwingAudio", "ChainSwingAudio", "HingeAudio", "DropAudio", "ImpactLightAudio", "ImpactHeavyAudio" };
+    private static readonly string[] Sounds = { "SafetyAudio", "BlockedAudio", "UnlockAudio", "AlignAudio", "LockAudio", "RigidSwingAudio", "ChainSwingAudio", "HingeAudio", "DropAudio", "ImpactLightAudio", "ImpactHeavyAudio" };
 
     /// <summary>
     /// Builds the weapon inactive and in its pool at the given position; Poolee.OnSpawn takes it

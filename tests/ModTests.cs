@@ -131,7 +131,7 @@ public sealed class ModTests : Host
         Assert.False(a.transform.Find("LinkBody_0"));
     }
 
-    public static void Fail() => throw new InvalidOperationException("Update failed.");
+    private static void Fail() => throw new InvalidOperationException("Update failed.");
 
     [Fact]
     public void AFixedUpdateFailureRemovesTheWeaponAndAnUpdateFailurePausesOnlyItsControls()
@@ -150,7 +150,7 @@ public sealed class ModTests : Host
         Assert.Equal(b.GetInstanceID(), Assert.Single(Weapons).Key);
 
         var harmony = new Harmony("tests");
-        harmony.Patch(typeof(Weapon).GetMethod("Update"), prefix: new(typeof(ModTests).GetMethod(nameof(Fail))));
+        harmony.Patch(typeof(Weapon).GetMethod("Update"), prefix: new(AccessTools.Method(typeof(ModTests), nameof(Fail))));
         try { Frames(.1f); } finally { harmony.UnpatchAll("tests"); }
         Assert.Equal(1, Lines("Controls paused; blade physics retained."));
         blade = Blade(Weapons[b.GetInstanceID()]);

@@ -60,7 +60,7 @@ public sealed class GameObject : Object
         all.Add(this);
     }
     public int layer { get; set; }
-    public bool activeSelf { get; private set; } = true;
+    private bool activeSelf = true;
     public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
     public Transform transform => (Transform)components[0];
     public void SetActive(bool value) => activeSelf = value;
@@ -114,12 +114,7 @@ public class Component : Object
     }
 }
 
-public class Behaviour : Component
-{
-    public bool enabled { get; set; } = true;
-}
-
-public class MonoBehaviour : Behaviour
+public class MonoBehaviour : Component
 {
     public MonoBehaviour() { }
     /// <summary>
@@ -135,7 +130,7 @@ public sealed class Transform : Component
     public Vector3 localPosition { get; set; }
     public Quaternion localRotation { get; set; } = Quaternion.identity;
     public Vector3 localScale { get; set; } = Vector3.one;
-    public Vector3 lossyScale => parent == null ? localScale : Vector3.Scale(parent.lossyScale, localScale);
+    internal Vector3 lossyScale => parent == null ? localScale : Vector3.Scale(parent.lossyScale, localScale);
     public Vector3 position
     {
         get => parent == null ? localPosition : parent.TransformPoint(localPosition);

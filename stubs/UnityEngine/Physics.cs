@@ -186,7 +186,7 @@ public sealed class Collision
 public static class Physics
 {
     private static readonly HashSet<(int, int)> ignored = new(), ignoredLayers = new();
-    public static Vector3 gravity { get; set; } = new(0, -9.81f, 0);
+    public static Vector3 gravity { get; } = new(0, -9.81f, 0);
     private static (int, int) Key(int a, int b) => a < b ? (a, b) : (b, a);
     public static void IgnoreCollision(Collider a, Collider b, bool ignore = true)
     {

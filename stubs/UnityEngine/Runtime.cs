@@ -26,7 +26,7 @@ namespace UnityEngine
 
     public sealed class AudioClip : Object { }
 
-    public sealed class AudioSource : Behaviour
+    public sealed class AudioSource : Component
     {
         public bool playOnAwake { get; set; } = true;
         public float spatialBlend { get; set; }
