@@ -177,8 +177,8 @@ public sealed class BladeTests : Host
     [Fact]
     public void TensionLinksSpanTheSegmentsAndHideWhenInactive()
     {
-        var root = Spawn().transform;
-        var segments = Enumerable.Range(1, 8).Select(i => root.Find($"BladeSegment_{i:00}")).ToArray();
+        var (handle, segments) = Handle();
+        var root = handle.transform;
         segments[3].position += new Vector3(0, .05f, 0);
         var links = new BladeLinks(root, segments);
         links.Update(true);
