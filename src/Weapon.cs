@@ -415,8 +415,6 @@ public sealed class Weapon : IDisposable {
         // closes.
         var dropped = Time.time < dropUntil && impactSpeed > 0.7f;
         if (dropped) { PlayAt("DropAudio", Mathf.Clamp(impactSpeed / 8f, 0.15f, 0.85f), contact.point); dropUntil = 0f; }
-        // Contacts on the handle body can only make the drop sound, never impact sounds or damage.
-        if (owner == handle) return;
         if (impactSpeed < 1.6f) return;
         // Impact sounds are spaced at least 0.08 s apart; the timer advances even when a drop
         // sound took this hit's place.

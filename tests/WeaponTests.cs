@@ -95,10 +95,11 @@ public sealed class WeaponTests : Host
         return target.AddComponent<BoxCollider>();
     }
 
-    private void Strike(Collider target, float speed, Collider own = null)
+    private void Strike(Collider target, float speed, Collider own = null, Vector3? along = null, Vector3? at = null)
     {
         own ??= blade.Bodies[7].GetComponent<Collider>();
-        own.GetComponentInParent<CollisionRelay>().OnCollisionEnter(new Collision(target, new Vector3(speed, 0, 0), new ContactPoint(own, own.transform.position, -Vector3.right)));
+        var direction = along ?? Vector3.right;
+        own.GetComponentInParent<CollisionRelay>().OnCollisionEnter(new Collision(target, speed * direction, new ContactPoint(own, at ?? own.transform.position, -direction)));
     }
 
     private static float Angle(Transform part) => Quaternion.Angle(Quaternion.identity, part.localRotation);
@@ -334,18 +335,27 @@ public sealed class WeaponTests : Host
     }
 
     [Fact]
-    public void TheHandleBodyOnlyMakesTheDropSoundAfterBeingLetGo()
+    public void TheRigidBladeStabsWithItsTipSlicesWithItsEdgesAndOnlyTheDropSoundMarksALanding()
     {
         Attach();
         host.AttachHand(left);
         Frames(.02f);
+        Collider Part(string name) => poolee.transform.Find(name).GetComponent<Collider>();
+        var up = handle.transform.up;
+        var tip = handle.transform.TransformPoint(new Vector3(0, .97f, 0));
+        Strike(Target<ObjectDestructible>("Edge"), 6, Part("RigidCollider_3"));
+        Strike(Target<ObjectDestructible>("Tip"), 8, Part("RigidCollider_7"), up, tip);
+        Strike(Target<ObjectDestructible>("Side"), 8, Part("RigidCollider_7"), handle.transform.rotation * Vector3.right, tip);
+        Assert.Equal(1, Lines("Edge: Slicing 32.76"));
+        Assert.Equal(1, Lines("Tip: Stabbing 58.24"));
+        Assert.Equal(1, Lines("Side: Slicing 58.24"));
+        Assert.Equal(1, Lines("ImpactHeavyAudio"));
         host.DetachHand(left);
-        Frames(.02f);
-        var floor = Target<ObjectDestructible>("Floor");
-        Strike(floor, 6, poolee.transform.Find("HandleCollider").GetComponent<Collider>());
-        Strike(floor, 30, poolee.transform.Find("RigidCollider_7").GetComponent<Collider>());
-        Assert.Equal(1, Lines("[sound] DropAudio 0.75"));
-        Assert.Equal(0, Lines("[attack]") + Lines("Impact"));
+        Frames(.1f);
+        Strike(Target<ObjectDestructible>("Floor"), 5, Part("HandleCollider"));
+        Assert.Equal(1, Lines("Floor: Blunt 6.5"));
+        Assert.Equal(1, Lines("[sound] DropAudio 0.63"));
+        Assert.Equal(1, Lines("Impact"));
     }
 
     [Fact]
