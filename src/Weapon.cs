@@ -432,8 +432,9 @@ public sealed class Weapon : IDisposable {
         // is blunt.
         var link = contact.thisCollider != null && (contact.thisCollider.name.StartsWith("LinkBody_", StringComparison.Ordinal) || contact.thisCollider.name.StartsWith("RigidCollider_", StringComparison.Ordinal));
         var direction = velocity.sqrMagnitude > 0.01f ? velocity.normalized : -contact.normal;
-        // A stab needs the rigid blade, contact on RigidCollider_7 at local height 0.955 or more,
-        // and motion within about 49 degrees of the handle's up axis (cos 0.65).
+        // A stab needs the rigid blade, contact on RigidCollider_7 at local height 0.025 below the
+        // 0.98 tip or more (0.98f - 0.025f rounds to 0.95500004f), and motion within about 49
+        // degrees of the handle's up axis (cos 0.65).
         var rigidTip = blade.ActiveBodies == 1 && contact.thisCollider != null && contact.thisCollider.name == "RigidCollider_7"
             && handle.transform.InverseTransformPoint(contact.point).y >= 0.95500004f && Vector3.Dot(direction, handle.transform.up) > 0.65f;
         var velocityFactor = blade.ActiveBodies == 1 ? 0.65f : 0.11f;
