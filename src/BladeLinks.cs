@@ -13,7 +13,7 @@ readonly Transform owner;
 readonly Transform[] links=new Transform[8];
 readonly Transform[] segments;
 readonly Renderer renderer;
-public BladeLinks(Transform root,Transform[] visuals){owner=root;segments=visuals;Transform g=root.Find("TensionLinks");if(g)renderer=g.GetComponent<Renderer>();for(int i=0;i<links.Length;i++)links[i]=root.Find("TensionLink_"+i);}
+public BladeLinks(Transform root,Transform[] visuals){owner=root;segments=visuals;Transform group=root.Find("TensionLinks");if(group)renderer=group.GetComponent<Renderer>();for(int i=0;i<links.Length;i++)links[i]=root.Find("TensionLink_"+i);}
 /// <summary>
 /// Link i spans from the top of segment i-1 (or a fixed point on the owner for link 0) to the
 /// bottom of segment i. A near-zero span falls back to the owner's rotation, because FromToRotation

@@ -441,11 +441,11 @@ public sealed class BladePhysics : IDisposable
         // L_P = L_C + (C − P) × p.
         angular += Vector3.Cross(weighted - Handle.worldCenterOfMass, momentum);
         Handle.velocity = momentum / Handle.mass;
-        Quaternion axis = Handle.rotation * Handle.inertiaTensorRotation;
+        Quaternion axes = Handle.rotation * Handle.inertiaTensorRotation;
         // ω = I⁻¹L is worked out in the principal frame. The 0.0001 floor avoids division by zero,
         // and the result is capped at 35 rad/s.
-        Vector3 local = Quaternion.Inverse(axis) * angular, tensor = Handle.inertiaTensor;
-        Handle.angularVelocity = Vector3.ClampMagnitude(axis * new Vector3(
+        Vector3 local = Quaternion.Inverse(axes) * angular, tensor = Handle.inertiaTensor;
+        Handle.angularVelocity = Vector3.ClampMagnitude(axes * new Vector3(
             local.x / Mathf.Max(tensor.x, .0001f),
             local.y / Mathf.Max(tensor.y, .0001f),
             local.z / Mathf.Max(tensor.z, .0001f)), 35f);

@@ -145,7 +145,7 @@ public sealed class Weapon : IDisposable {
         }
         // Sources are keyed by name, so duplicates keep only the last in the dictionary, but every
         // source is recorded for restoring in Dispose.
-        foreach (var source2 in source.GetComponentsInChildren<AudioSource>(true)) { source2.playOnAwake = false; source2.spatialBlend = 1f; audio[source2.name] = source2; audioPositions.Add((source2, source2.transform.localPosition)); }
+        foreach (var audioSource in source.GetComponentsInChildren<AudioSource>(true)) { audioSource.playOnAwake = false; audioSource.spatialBlend = 1f; audio[audioSource.name] = audioSource; audioPositions.Add((audioSource, audioSource.transform.localPosition)); }
         // Rest rotations are captured before anything moves these parts; UpdateMechanisms and
         // Dispose compose offsets onto them.
         safetyRest = safetyLatch != null ? safetyLatch.localRotation : Quaternion.identity; leverRest = lever != null ? lever.localRotation : Quaternion.identity; indicatorRest = indicator != null ? indicator.localRotation : Quaternion.identity;
@@ -229,8 +229,8 @@ public sealed class Weapon : IDisposable {
         // Hidden or ghosting entities lose their colliders as well as their motion, while
         // hibernation only freezes the bodies.
         var wantsSuspend = !poolee.gameObject.activeInHierarchy || entity.IsHidden || entity.IsGhosting;
-        var collisionsOwned = wantsSuspend || entity.IsHibernating;
-        if (collisionsOwned != suspended) SetSuspended(collisionsOwned);
+        var wantsFreeze = wantsSuspend || entity.IsHibernating;
+        if (wantsFreeze != suspended) SetSuspended(wantsFreeze);
         if (wantsSuspend != suppressCollisions) {
             suppressCollisions = wantsSuspend;
             // Re-enabling goes through the blade so that only the colliders right for the current
@@ -430,7 +430,7 @@ public sealed class Weapon : IDisposable {
         nextHit[target.Id] = Time.time + 0.18f;
         // Contacts on LinkBody_ or RigidCollider_ colliders count as edge hits; any other collider
         // is blunt.
-        var link = contact.thisCollider != null && (contact.thisCollider.name.StartsWith("LinkBody_", StringComparison.Ordinal) || contact.thisCollider.name.StartsWith("RigidCollider_", StringComparison.Ordinal));
+        var edge = contact.thisCollider != null && (contact.thisCollider.name.StartsWith("LinkBody_", StringComparison.Ordinal) || contact.thisCollider.name.StartsWith("RigidCollider_", StringComparison.Ordinal));
         var direction = velocity.sqrMagnitude > 0.01f ? velocity.normalized : -contact.normal;
         // A stab needs the rigid blade, contact on RigidCollider_7 at local height 0.025 below the
         // 0.98 tip or more (0.98f - 0.025f rounds to 0.95500004f), and motion within about 49
@@ -443,11 +443,11 @@ public sealed class Weapon : IDisposable {
         // 91 and is capped at 65. A chain edge at 6 m/s gives 5.544.
         var kineticDamage = 0.5f * velocityFactor * impactSpeed * impactSpeed;
         attack = new Attack {
-            damage = Mathf.Clamp(kineticDamage * (link ? 2.8f : 0.8f), 0f, link ? 65f : 20f),
+            damage = Mathf.Clamp(kineticDamage * (edge ? 2.8f : 0.8f), 0f, edge ? 65f : 20f),
             origin = contact.point, normal = contact.normal,
             direction = direction,
             collider = collider,
-            attackType = rigidTip ? AttackType.Stabbing : link ? AttackType.Slicing : AttackType.Blunt,
+            attackType = rigidTip ? AttackType.Stabbing : edge ? AttackType.Slicing : AttackType.Blunt,
             proxy = host.LastGrabbedProxy, backFacing = false,
         };
         delivering = true;
