@@ -11,7 +11,7 @@ using UnityEngine;
 
 namespace Chainwright;
 
-/// Removes both native blade contact groups as one revision-local unit.
+/// Removes both native blade contact groups as one unit.
 internal sealed class BladeCombat : IDisposable
 {
     /// <summary>

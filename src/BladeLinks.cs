@@ -10,7 +10,7 @@ namespace Chainwright {
 // Visual tension links between blade segments. No gameplay colliders.
 public sealed class BladeLinks {
 readonly Transform owner;
-readonly Transform[] links=new Transform[8];
+readonly Transform[] links=new Transform[BladePhysics.Count];
 readonly Transform[] segments;
 readonly Renderer renderer;
 public BladeLinks(Transform root,Transform[] visuals){owner=root;segments=visuals;Transform group=root.Find("TensionLinks");if(group)renderer=group.GetComponent<Renderer>();for(int i=0;i<links.Length;i++)links[i]=root.Find("TensionLink_"+i);}

@@ -9,6 +9,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 namespace Chainwright;
@@ -135,7 +136,7 @@ public sealed class BladePhysics : IDisposable
         this.collisionLayer = collisionLayer < 0 ? handle.gameObject.layer : collisionLayer;
         // Only colliders already under the handle are found, so CreateRigidColliders must run
         // before construction for its capsules to count.
-        nativeShapes = new List<Collider>(FindRigidColliders(owner)).ToArray();
+        nativeShapes = FindRigidColliders(owner).ToArray();
         ConfigureBody(handle);
         // Overrides, for the handle only, the Interpolate that ConfigureBody just set; the links
         // keep interpolation.

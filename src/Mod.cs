@@ -74,7 +74,7 @@ public sealed class Mod : MelonMod
         HarmonyInstance.Patch(typeof(InteractableHost).GetMethod("AttachHand"), postfix: new(typeof(Mod).GetMethod(nameof(Grabbed))));
         // Runs as a prefix so the weapon is disposed before the native despawn proceeds.
         HarmonyInstance.Patch(typeof(Poolee).GetMethod("OnDespawnEvent"), prefix: new(typeof(Mod).GetMethod(nameof(Despawned))));
-        LoggerInstance.Msg("Chainwright 1.0.0 PrecisionContact6 initialized.");
+        LoggerInstance.Msg($"Chainwright 1.0.0 {Revision} initialized.");
     }
 
     /// <summary>
@@ -182,7 +182,7 @@ public sealed class Mod : MelonMod
                 // Ready writes the reason the timeout message will show.
                 if (!Ready(source, out work.Reason)) continue;
                 weapons[item.Key] = new(source);
-                if (attachLogs++ < 12) instance?.LoggerInstance.Msg("PrecisionContact6: attached blade physics.");
+                if (attachLogs++ < 12) instance?.LoggerInstance.Msg($"{Revision}: attached blade physics.");
                 removed.Add(item.Key);
             }
             catch (Exception error) { work.Reason = error.GetType().Name + ": " + error.Message; }
@@ -289,7 +289,7 @@ public sealed class Mod : MelonMod
     }
 }
 
-/// Forwards Unity collision to the reference owned by that Chainwright.
+/// Forwards Unity collisions to the Weapon that owns this object.
 public sealed class CollisionRelay : MonoBehaviour
 {
     /// <summary>

@@ -51,7 +51,7 @@ public sealed class Weapon : IDisposable {
     /// Slot i holds the child named BladeSegment_0(i+1), for example index 0 matches
     /// "BladeSegment_01"; unmatched slots stay null.
     /// </summary>
-    private readonly Transform[] visuals = new Transform[8];
+    private readonly Transform[] visuals = new Transform[BladePhysics.Count];
     /// <summary>
     /// Converted once into an Il2Cpp delegate; it reads the attack field when called, so attack
     /// must be assigned before ExecuteHierarchy runs.
@@ -96,11 +96,11 @@ public sealed class Weapon : IDisposable {
     /// These per-link arrays are indexed by blade.Bodies, which must not hold more than eight
     /// bodies.
     /// </summary>
-    private readonly Vector3[] savedVelocity = new Vector3[8];
-    private readonly Vector3[] savedSpin = new Vector3[8];
-    private readonly bool[] savedKinematic = new bool[8];
-    private readonly Vector3[] lastLinkPosition = new Vector3[8];
-    private readonly Quaternion[] lastLinkRotation = new Quaternion[8];
+    private readonly Vector3[] savedVelocity = new Vector3[BladePhysics.Count];
+    private readonly Vector3[] savedSpin = new Vector3[BladePhysics.Count];
+    private readonly bool[] savedKinematic = new bool[BladePhysics.Count];
+    private readonly Vector3[] lastLinkPosition = new Vector3[BladePhysics.Count];
+    private readonly Quaternion[] lastLinkRotation = new Quaternion[BladePhysics.Count];
     private Attack attack;
     /// <summary>
     /// Snapshot of the last holder setup used by SetHolder to skip rebuilds; attachedHands is a bit
